@@ -338,6 +338,9 @@ namespace Cytera.ApplicationLauncherPlugin.Application
 			if (this._UpdateTask.CompletedEventArgs != null)
 				cancelled = cancelled || this._UpdateTask.CompletedEventArgs.Cancelled;
 
+			if (!cancelled && this._UpdateTask.CompletedEventArgs != null && this._UpdateTask.CompletedEventArgs.Error != null)
+				throw this._UpdateTask.CompletedEventArgs.Error;
+
 			return cancelled;
 		}
 
