@@ -210,7 +210,7 @@ namespace ApplicationLauncher.Tests
 			{
 				this._Server.Put("/editor/data.txt", served);
 				ApplicationAbortException exception = Assert.Throws<ApplicationAbortException>(() => ApplicationLauncherPlugin.Instance.LaunchApplication(this._Url));
-				Assert.Equal("Error updating application files.", exception.Message);
+				Assert.StartsWith("Error updating application files.\n", exception.Message);
 				Assert.False(File.Exists(started));
 			}
 		}

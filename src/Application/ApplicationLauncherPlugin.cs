@@ -77,9 +77,8 @@ namespace Cytera.ApplicationLauncherPlugin.Application
 				if (!string.IsNullOrEmpty(text))
 				{
 					text = text.Trim();
-					text = text.ToLower();
 					Uri r;
-					if (text.StartsWith("http:") && Uri.TryCreate(text, UriKind.Absolute, out r))
+					if (text.ToLower().StartsWith("http:") && Uri.TryCreate(text, UriKind.Absolute, out r))
 						this._DefaultUpdateUrl = text;
 				}
 				if (this._DefaultUpdateUrl == null)
@@ -96,7 +95,7 @@ namespace Cytera.ApplicationLauncherPlugin.Application
 			{
 				string arg = args[i];
 				// launch an application given its complete application descriptor xml
-				if (arg.Equals(LaunchApplicationParam)) 
+				if (arg.Equals(LaunchApplicationParam) && i + 1 < args.Length) 
 				{
 					StringBuilder applicationDescriptorXmlBuilder = new StringBuilder(args[++i]);
 					while ((++i) < args.Length)
@@ -107,6 +106,8 @@ namespace Cytera.ApplicationLauncherPlugin.Application
 						
 						applicationDescriptorXmlBuilder.Append(" " + arg);
 					}
+					// the option that ended the values is read by the outer loop
+					i--;
 					ApplicationDescriptor applicationDescriptor = ApplicationDescriptor.Create(applicationDescriptorXmlBuilder.ToString());
 					
 					if (applicationDescriptor == null)
@@ -125,6 +126,7 @@ namespace Cytera.ApplicationLauncherPlugin.Application
 						
 						updateUrl = arg;
 					}
+					i--;
 				}
 			}
 			if (updateUrl != null)
@@ -176,9 +178,9 @@ namespace Cytera.ApplicationLauncherPlugin.Application
 					if (updateCancelled)
 						return null;
 				}
-				catch 
+				catch (Exception ex)
 				{
-					throw new ApplicationAbortException("Error updating application files.");
+					throw new ApplicationAbortException(string.Format("Error updating application files.\n{0}", ex.Message));
 				}
 
 				newApplicationDescriptor.WriteLocalXml(applicationDescriptorXml);
@@ -427,7 +429,7 @@ namespace Cytera.ApplicationLauncherPlugin.Application
 
 			}
 
-			int percentage = (int)Math.Floor((double)progress.CurrentProgressValue / (double)progress.MaximumProgressValue);
+			int percentage = (int)Math.Floor(100 * (double)progress.CurrentProgressValue / (double)progress.MaximumProgressValue);
 
 			this._UpdateTask.LastReportedProgressTime = DateTime.Now;
 			this._UpdateTask.Updater.ReportProgress(percentage, progress);
