@@ -242,8 +242,8 @@ namespace Cytera.ApplicationLauncherPlugin.Application
 
 		private void UpdateLauncher(ApplicationDescriptor newApplicationDescriptor)
 		{
-			Assembly entryAssembly = Assembly.GetExecutingAssembly();
-			Version launcherVersion = entryAssembly.GetName().Version;
+			Assembly launcherAssembly = Assembly.GetExecutingAssembly();
+			Version launcherVersion = launcherAssembly.GetName().Version;
 			ApplicationDescriptor.FileDescriptor launcherInstallerFileDescriptor = newApplicationDescriptor.LauncherInstallerDescriptor;
 
 			Version remoteLauncherVersion = launcherInstallerFileDescriptor.Version;
@@ -619,9 +619,9 @@ namespace Cytera.ApplicationLauncherPlugin.Application
 
 		private void FixApplicationDirectories(ApplicationDescriptor newApplicationDescriptor)
 		{
-			String name = newApplicationDescriptor.DirectoryName.Substring(newApplicationDescriptor.DirectoryName.IndexOf("_") + 1);
+			String updateUrlSuffix = newApplicationDescriptor.DirectoryName.Substring(newApplicationDescriptor.DirectoryName.IndexOf("_") + 1);
 
-			DirectoryInfo[] userDirectories = FileUtils.FindSubDirectoriesWithSuffix(new DirectoryInfo(ApplicationDescriptor.UserApplicationsDirectoryPath), name);
+			DirectoryInfo[] userDirectories = FileUtils.FindSubDirectoriesWithSuffix(new DirectoryInfo(ApplicationDescriptor.UserApplicationsDirectoryPath), updateUrlSuffix);
 			if (userDirectories != null && userDirectories.Length == 1)
 			{
 				DirectoryInfo userDirectory = userDirectories[0];
@@ -642,7 +642,7 @@ namespace Cytera.ApplicationLauncherPlugin.Application
 				}
 			}
 
-			DirectoryInfo[] sharedDirectories = FileUtils.FindSubDirectoriesWithSuffix(new DirectoryInfo(ApplicationDescriptor.SharedApplicationsDirectoryPath), name);
+			DirectoryInfo[] sharedDirectories = FileUtils.FindSubDirectoriesWithSuffix(new DirectoryInfo(ApplicationDescriptor.SharedApplicationsDirectoryPath), updateUrlSuffix);
 			foreach (DirectoryInfo sharedDirectory in sharedDirectories)
 			{
 				if (sharedDirectory.FullName + Path.DirectorySeparatorChar != newApplicationDescriptor.SharedDirectoryPath)
@@ -695,12 +695,12 @@ namespace Cytera.ApplicationLauncherPlugin.Application
 				// check if there was any change in the status of the application
 				if (applicationDescriptor.IsUpdateUrlOnline != isOnline || applicationDescriptor.Version != remoteVersion || applicationDescriptor.DisplayName != displayName)
 				{
-					ApplicationDescriptor chanagedApplicationDescriptor = (ApplicationDescriptor)applicationDescriptor.Clone();
-					chanagedApplicationDescriptor.IsUpdateUrlOnline = isOnline;
-					chanagedApplicationDescriptor.RemoteVersion = remoteVersion;
-					chanagedApplicationDescriptor.DisplayName = displayName;
+					ApplicationDescriptor changedApplicationDescriptor = (ApplicationDescriptor)applicationDescriptor.Clone();
+					changedApplicationDescriptor.IsUpdateUrlOnline = isOnline;
+					changedApplicationDescriptor.RemoteVersion = remoteVersion;
+					changedApplicationDescriptor.DisplayName = displayName;
 
-					pingApplicationsBackgroundWorker.ReportProgress(0, chanagedApplicationDescriptor);
+					pingApplicationsBackgroundWorker.ReportProgress(0, changedApplicationDescriptor);
 				}
 			}
 		}

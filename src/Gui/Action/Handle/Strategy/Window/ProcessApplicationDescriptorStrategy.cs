@@ -25,7 +25,7 @@ namespace Cytera.ApplicationLauncherPlugin.Gui.Action.Handle.Strategy.Window
 
 		#endregion
 
-		#region Implementation of _BaseStrategy
+		#region Implementation of BaseStrategy
 
 		protected sealed override Type GetProcessableDataType()
 		{
