@@ -278,7 +278,6 @@ namespace Cytera.ApplicationLauncherPlugin.Application
 			{
 				ApplicationDescriptor.FileDescriptor remoteFileDescriptor = remoteFileDescriptors[i];
 
-				Version remoteFileVersion = remoteFileDescriptor.Version;
 				string fileName = remoteFileDescriptor.Name;
 				long? fileSize = null;
 				{
@@ -351,7 +350,6 @@ namespace Cytera.ApplicationLauncherPlugin.Application
 			UpdateTask updateTask = (UpdateTask)e.Argument;
 
 			BackgroundWorker updater = updateTask.Updater;
-			ApplicationDescriptor oldApplicationDescriptor = updateTask.OldApplicationDescriptor;
 			ApplicationDescriptor newApplicationDescriptor = updateTask.NewApplicationDescriptor;
 
 			ApplicationDescriptor.FileDescriptor[] updateFileDescriptors = updateTask.UpdateFiles;
@@ -429,7 +427,7 @@ namespace Cytera.ApplicationLauncherPlugin.Application
 
 			}
 
-			int percentage = (int)Math.Floor(100 * (double)progress.CurrentProgressValue / (double)progress.MaximumProgressValue);
+			int percentage = (int)Math.Floor(100 * (double)progress.CurrentProgressValue / progress.MaximumProgressValue);
 
 			this._UpdateTask.LastReportedProgressTime = DateTime.Now;
 			this._UpdateTask.Updater.ReportProgress(percentage, progress);
@@ -585,8 +583,8 @@ namespace Cytera.ApplicationLauncherPlugin.Application
 			}
 			else
 			{
-				currentFileProgress = (long)Math.Floor((double)(currentFileProgress / 1024));
-				currentFileTotalProgress = (long)Math.Floor((double)(currentFileTotalProgress / 1024));
+				currentFileProgress = currentFileProgress / 1024;
+				currentFileTotalProgress = currentFileTotalProgress / 1024;
 			}
 
 			string progressMessage = string.Format("Downloaded: {0}/{1} {2}",

@@ -107,9 +107,7 @@ namespace Cytera.ApplicationLauncherPlugin.Data.Store
 				return null;
 			}
 
-			ApplicationDescriptor applicationDescriptor = _Database[updateUrl];
-
-			return applicationDescriptor;
+			return _Database[updateUrl];
 		}
 
 		public override object GetByName(string name)

@@ -44,8 +44,7 @@ namespace Cytera.ApplicationLauncherPlugin.Gui.Action.Handle.Strategy.Window
 				return ActionResponse.Failed;
 			}
 
-			ActionResponse response = ProcessApplicationDescriptorHook(actionRequest, control, applicationDescriptor);
-			return response;
+			return ProcessApplicationDescriptorHook(actionRequest, control, applicationDescriptor);
 		}
 
 		#endregion
